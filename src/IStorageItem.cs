@@ -1,0 +1,9 @@
+using System;
+
+namespace Resto.Front.Api.SBPPlugin
+{
+    public interface IStorageItem
+    {
+        Guid orderId { get; set; }
+    }
+}

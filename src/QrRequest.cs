@@ -1,0 +1,10 @@
+using System;
+
+namespace Resto.Front.Api.SBPPlugin
+{
+    public class QrRequest
+    {
+        public Guid orderId { get; set; }
+        public decimal sum { get; set; }
+    }
+}

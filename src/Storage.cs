@@ -1,0 +1,76 @@
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace Resto.Front.Api.SBPPlugin
+{
+    public static class Storage
+    {
+        static Storage()
+        {
+            var path = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "data.json");
+            if (!File.Exists(path))
+            {
+                data = new List<SBPData>();
+                return;
+            }
+
+            var pathdata = File.ReadAllText(path);
+            if (!string.IsNullOrEmpty(pathdata))
+                data = JsonConvert.DeserializeObject<List < SBPData>>(File.ReadAllText(path)) ?? new List<SBPData>();
+            else
+            {
+                PluginContext.Log.Warn(pathdata);
+                data = new List<SBPData>();
+            }
+            
+        }
+
+        private static List<SBPData> data { get; set; }
+
+        public static void AddData(SBPData item)
+        {
+            data.RemoveAll(a => a.orderId == item.orderId);
+            data.Add(item);
+        }
+
+        public static void RemoveData(Guid OrderId)
+        {
+            data.RemoveAll(a => a.orderId == OrderId);
+        }
+
+        public static void Save()
+        {
+            File.WriteAllText(Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "data.json"), JsonConvert.SerializeObject(data));
+        }
+
+        internal static SBPData GetData(Guid OrderId)
+        {
+            return data.FirstOrDefault(a => a.orderId == OrderId);
+        }
+        internal static SBPData GetData(Guid OrderId, OrderStatusEnum status)
+        {
+            return data.FirstOrDefault(a => a.orderId == OrderId && a.status == status);
+        }
+        internal static List<SBPData> GetData(OrderStatusEnum status)
+        {
+            return data?.Where(a => a.status == status)?.ToList() ?? new List<SBPData>();
+        }
+        internal static void RemoveAllata()
+        {
+            data = new List<SBPData>();
+        }
+
+        internal static void SetState(Guid id, OrderStatusEnum status, bool processed = true, string trxId = null)
+        {
+            if (data.FirstOrDefault(a => a.orderId == id) != null)
+            {
+                data.FirstOrDefault(a => a.orderId == id).status = status;
+                data.FirstOrDefault(a => a.orderId == id).processed = processed;
+                data.FirstOrDefault(a => a.orderId == id).trxId = trxId;
+            }
+        }
+    }
+}
