@@ -50,13 +50,13 @@ namespace Resto.Front.Api.SBPPlugin
             if (privateKeyObj is Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters)
             {
                 RSA rsa = DotNetUtilities.ToRSA((Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters)privateKeyObj);
-                cert.PrivateKey = rsa;
+                cert = cert.CopyWithPrivateKey(rsa);
             }
             else
             {
                 RSA rsa = DotNetUtilities.ToRSA((privateKeyObj as Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair).Private as Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters);
 
-                cert.PrivateKey = rsa;
+                cert = cert.CopyWithPrivateKey(rsa);
             }
             return cert;
         }

@@ -17,7 +17,7 @@ namespace Resto.Front.Api.SBPPlugin
         public void OnNext((IOrder, IUser) value)
         {
             PluginContext.Log.Info("OrderBillCancelled");
-            PaymentProcessor.DeactivateCashQR(value.Item1.Id, value.Item1.Number, null, true);
+            SBPPlugin.PaymentProcessor.DeactivateCashQR(value.Item1.Id, value.Item1.Number, null, true);
         }
     }
 }

@@ -1,6 +1,6 @@
 using System;
 
-namespace Resto.Front.Api.SBPPlugin
+namespace Resto.Front.Api.SBPPlugin.Requests
 {
     public class QrRequest
     {
