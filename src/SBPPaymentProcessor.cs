@@ -21,7 +21,9 @@ namespace Resto.Front.Api.SBPPlugin
 {
     public class SBPPaymentProcessor: MarshalByRefObject, IPaymentProcessor
     {
-        WaitWindow wait_window;
+        // Kept in an object field so that the class loads where WPF is missing; only the methods that show the window need it.
+        object waitWindow;
+        WaitWindow wait_window { get => (WaitWindow)waitWindow; set => waitWindow = value; }
 
         public override object InitializeLifetimeService()
         {

@@ -122,7 +122,7 @@ namespace Stubs.Bank
             {
                 var text = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
                 log.WriteLine($"{DateTime.Now:HH:mm:ss} -> {context.Request.HttpMethod} {context.Request.Url} {text}");
-                var body = string.IsNullOrEmpty(text) ? new JObject() : JObject.Parse(text);
+                var body = string.IsNullOrEmpty(text) ? new JObject() : JsonConvert.DeserializeObject<JObject>(text, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
                 lock (stateLock)
                 {
                     Requests.Add((path, body));
