@@ -55,7 +55,6 @@ namespace Stubs.Bank
         readonly string bankPrefix;
         readonly RSA signatureKey;
         readonly TextWriter log;
-        readonly object stateLock = new object();
         readonly HashSet<string> sourceIds = new HashSet<string>();
         readonly Dictionary<string, Operation> operations = new Dictionary<string, Operation>();
         readonly Dictionary<string, Operation> oneTimeQrs = new Dictionary<string, Operation>();
@@ -81,7 +80,7 @@ namespace Stubs.Bank
 
         public string DisplayImagePath { get; set; } = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "display-qr.gif");
 
-        /// <summary>Every request body received, by path.</summary>
+        /// <summary>Every request body received, by path; it is also the lock of the stand-in's state.</summary>
         public List<(string path, JObject body)> Requests { get; } = new List<(string path, JObject body)>();
 
         public BankStandIn Start()
@@ -123,7 +122,7 @@ namespace Stubs.Bank
                 var text = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
                 log.WriteLine($"{DateTime.Now:HH:mm:ss} -> {context.Request.HttpMethod} {context.Request.Url} {text}");
                 var body = string.IsNullOrEmpty(text) ? new JObject() : JsonConvert.DeserializeObject<JObject>(text, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
-                lock (stateLock)
+                lock (Requests)
                 {
                     Requests.Add((path, body));
                     reply = Route(path, body, context.Request.QueryString["status"]).ToString(Formatting.None);
@@ -341,9 +340,10 @@ namespace Stubs.Bank
         JObject Report(string sourceId, string start, string end)
         {
             var from = DateTime.ParseExact(start.TrimEnd('Z'), "s", CultureInfo.InvariantCulture);
-            var to = DateTime.ParseExact(end.TrimEnd('Z'), "s", CultureInfo.InvariantCulture);
-            var payments = operations.Values.Where(o => o.TrxId != null && o.PaidAt >= from && o.PaidAt <= to).Select(o => o.Amount).ToList();
-            var refunded = refunds.Where(r => r.Time >= from && r.Time <= to).Select(r => r.Amount).ToList();
+            // Times are sent to the second, so the whole last second belongs to the period.
+            var to = DateTime.ParseExact(end.TrimEnd('Z'), "s", CultureInfo.InvariantCulture).AddSeconds(1);
+            var payments = operations.Values.Where(o => o.TrxId != null && o.PaidAt >= from && o.PaidAt < to).Select(o => o.Amount).ToList();
+            var refunded = refunds.Where(r => r.Time >= from && r.Time < to).Select(r => r.Amount).ToList();
             var reply = Success(sourceId);
             reply["payments"] = new JObject { ["count"] = payments.Count, ["sum"] = payments.Sum().ToString() };
             reply["refunds"] = new JObject { ["count"] = refunded.Count, ["sum"] = refunded.Sum().ToString() };
