@@ -122,10 +122,7 @@ namespace Resto.Front.Api.Attributes
     {
         public PluginLicenseModuleIdAttribute(int moduleId)
         {
-            ModuleId = moduleId;
         }
-
-        public int ModuleId { get; }
     }
 }
 
@@ -135,20 +132,14 @@ namespace Resto.Front.Api.Exceptions
     {
         public PaymentActionCancelledException(string message, bool showStackTrace) : base(message)
         {
-            ShowStackTrace = showStackTrace;
         }
-
-        public bool ShowStackTrace { get; }
     }
 
     public class PaymentActionFailedException : Exception
     {
         public PaymentActionFailedException(string message, bool showStackTrace) : base(message)
         {
-            ShowStackTrace = showStackTrace;
         }
-
-        public bool ShowStackTrace { get; }
     }
 }
 
@@ -252,7 +243,6 @@ namespace Resto.Front.Api.Data.Security
 {
     public interface IUser
     {
-        string Name { get; }
     }
 
     public interface ICredentials
@@ -363,7 +353,6 @@ namespace Resto.Front.Api.Data.Device
 {
     public interface ICashRegisterInfo
     {
-        string Name { get; }
     }
 
     public class BeforeDoCheckActionResult

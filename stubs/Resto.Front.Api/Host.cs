@@ -56,8 +56,8 @@ namespace Resto.Front.Api.InMemory
         public Printer ReportPrinter { get; }
         public ViewManager ViewManager { get; }
         public Notifications Notifications { get; } = new Notifications();
-        public User Cashier { get; } = new User { Name = "Cashier" };
-        public CashRegister CashRegister { get; } = new CashRegister { Name = "Cash register 1" };
+        public User Cashier { get; } = new User();
+        public CashRegister CashRegister { get; } = new CashRegister();
         public CafeSession CafeSession { get; private set; }
         public List<Order> Orders { get; } = new List<Order>();
         public List<PaymentType> PaymentTypes { get; } = new List<PaymentType>();
@@ -373,7 +373,6 @@ namespace Resto.Front.Api.InMemory
 
     public class User : IUser
     {
-        public string Name { get; set; }
     }
 
     public class Credentials : ICredentials
@@ -382,7 +381,6 @@ namespace Resto.Front.Api.InMemory
 
     public class CashRegister : ICashRegisterInfo
     {
-        public string Name { get; set; }
     }
 
     public class CafeSession : ICafeSession
