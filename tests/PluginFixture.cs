@@ -88,8 +88,9 @@ namespace SBPPlugin.Tests
             {
                 return condition();
             }
-            catch (Exception e) when (e is IOException || e is Newtonsoft.Json.JsonException)
+            catch (Exception e) when (e is IOException || e is Newtonsoft.Json.JsonException || e is InvalidOperationException)
             {
+                // The plug-in may be writing the file, or the poller changing the payments, at that moment.
                 return false;
             }
         }

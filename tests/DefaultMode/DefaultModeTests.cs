@@ -165,6 +165,7 @@ namespace SBPPlugin.Tests
                 System.Threading.Thread.Sleep(1100);
                 var opened = DateTime.Now;
                 Host.OpenCafeSession();
+                var openedBy = DateTime.Now;
                 PaidOrder(55m);
                 var refunded = PaidOrder(12m);
                 Host.ReturnPayment(refunded, refunded.PaymentItems.Single());
@@ -172,7 +173,7 @@ namespace SBPPlugin.Tests
                 Host.CloseCafeSession();
 
                 var start = (string)fixture.BankGot("buildOperationsReport").Last()["startDateTime"];
-                Assert.Equal(opened.ToString("s") + "Z", start);
+                Assert.Contains(start, new[] { opened.ToString("s") + "Z", openedBy.ToString("s") + "Z" });
                 var report = string.Concat(Host.ReceiptPrinter.Last.Nodes().OfType<System.Xml.Linq.XText>().Select(t => t.Value + "|"));
                 Assert.Contains("Количество оплат: 2|Общая сумма оплат за период отчета (в копейках): 6700|", report);
                 Assert.Contains("Количество возвратов: 1|Общая сумма возвратов за период отчета (в копейках): 1200|", report);
