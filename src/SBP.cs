@@ -309,13 +309,21 @@ namespace Resto.Front.Api.SBPPlugin
             catch (WebException webEx)
             {
                 // An HTTP error that carries a body is still deserialized into T, so callers get
-                // the bank's error fields rather than null. Without a body the result is null.
+                // the bank's error fields rather than null. Without a body, or with one that is not
+                // JSON (a gateway's error page), the result is null.
                 var responseStream = webEx.Response?.GetResponseStream();
                 if (responseStream != null)
                 {
                     var response = new StreamReader(responseStream).ReadToEnd();
                     PluginContext.Log.Error(response);
-                    return JsonConvert.DeserializeObject<T>(response);
+                    try
+                    {
+                        return JsonConvert.DeserializeObject<T>(response);
+                    }
+                    catch (JsonException)
+                    {
+                        return null;
+                    }
                 }
                 PluginContext.Log.Error(webEx.ToString());
                 return null;

@@ -402,7 +402,7 @@ namespace Resto.Front.Api.SBPPlugin
                     var getQrStatusResponse = context.GetRollbackData<GetQrStatusResponse>();
 
                     var refundRes = SBP.ReturnPayment(data.response, sum, data.trxId, Helper.GetRefundPurpose(order));
-                    data.refundSourceId = refundRes.sourceId;
+                    data.refundSourceId = refundRes?.sourceId;
                     Storage.Save();
 
                     if (refundRes != null)
@@ -436,7 +436,7 @@ namespace Resto.Front.Api.SBPPlugin
                         }
                     } else
                     {
-                        throw new PaymentActionFailedException(refundRes.message, false);
+                        throw new PaymentActionFailedException("Ошибка при возврате", false);
                     }
                     
                 } else if (data.status == OrderStatusEnum.ReturnInProgress)

@@ -447,7 +447,7 @@ namespace Resto.Front.Api.SBPPlugin
                             {
                                 var res = SBP.ReturnPayment(data.response, order.ResultSum, stat.data.trxId,
                                     Helper.GetRefundPurpose(order));
-                                data.refundSourceId = res.sourceId;
+                                data.refundSourceId = res?.sourceId;
                                 Storage.Save();
                                 if (res?.code == "0")
                                 {

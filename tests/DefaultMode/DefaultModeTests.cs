@@ -1,5 +1,8 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.InMemory;
@@ -96,7 +99,7 @@ namespace SBPPlugin.Tests
         }
 
         [Fact]
-        public void Refund_above_what_was_paid_fails()
+        public void Refund_fails_above_what_was_paid_and_behind_a_gateway_error_page()
         {
             var order = PaidOrder(30m);
             var item = order.PaymentItems.Single();
@@ -104,6 +107,33 @@ namespace SBPPlugin.Tests
 
             Assert.Throws<PaymentActionFailedException>(() => Host.ReturnPayment(order, item));
             Assert.Equal(1, (int)fixture.Stored(order.Id)["status"]);
+
+            item.Sum = 30m;
+            fixture.Bank.Dispose();
+            var gateway = new HttpListener();
+            gateway.Prefixes.Add(Setting<string>("server") + "/");
+            gateway.Start();
+            Task.Run(() =>
+            {
+                while (gateway.IsListening)
+                {
+                    var context = gateway.GetContext();
+                    context.Response.StatusCode = 502;
+                    var page = Encoding.UTF8.GetBytes("<html><body><h1>502 Bad Gateway</h1></body></html>");
+                    context.Response.OutputStream.Write(page, 0, page.Length);
+                    context.Response.Close();
+                }
+            });
+            try
+            {
+                var failure = Assert.Throws<PaymentActionFailedException>(() => Host.ReturnPayment(order, item));
+                Assert.Equal("Ошибка при возврате", failure.Message);
+            }
+            finally
+            {
+                gateway.Close();
+                fixture.Bank = fixture.StartBank();
+            }
         }
 
         [Fact]
