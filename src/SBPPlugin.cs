@@ -206,7 +206,8 @@ namespace Resto.Front.Api.SBPPlugin
                 null
                 ));
             //Запускаем опрашиватель 
-            timer = new Timer(timer_callback, null, TimeSpan.FromSeconds(0), Settings.Default.interval);
+            timer = new Timer(timer_callback, null, Timeout.InfiniteTimeSpan, Settings.Default.interval);
+            timer.Change(TimeSpan.FromSeconds(0), Settings.Default.interval);
 
             //Кассовые ссылки
             if (Settings.Default.use_cash_links)
