@@ -367,6 +367,7 @@ namespace Resto.Front.Api.SBPPlugin
                     Storage.Save();
 
 					if(Storage.GetData(orderId) == null) { PluginContext.Log.Info($"удалили"); }
+                    else if (Storage.GetData(orderId).status == OrderStatusEnum.Paid) { PluginContext.Log.Info($"Order {orderId} paid"); }
                     else { PluginContext.Log.Info($"удалили"); Storage.RemoveData(orderId); Storage.Save(); }
 				}
                 else

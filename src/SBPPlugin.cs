@@ -303,15 +303,21 @@ namespace Resto.Front.Api.SBPPlugin
                 if (qrcId == null)
                     return;
                 cl.response = SBP.GenerateCashLinks(token, qrcId);
-                if (cl.response.code == "-91")
+                if (cl.response?.code == "-91")
                 {
                     cl.response = SBP.ChangeCashQr(token, qrcId);
-                    if (cl.response.code != "0")
+                    if (cl.response?.code != "0")
                     {
-                        string text = _errorCodes.ContainsKey(cl.response.code) ? _errorCodes[cl.response.code] : "Неизвестная ошибка";
+                        string text = cl.response != null && _errorCodes.ContainsKey(cl.response.code) ? _errorCodes[cl.response.code] : "Неизвестная ошибка";
                         vm.ShowErrorPopup($"Не удалось перепривязать кассовую ссылку. Ошибка {text}");
                         cl = null;
                     }
+                }
+                else if (cl.response?.code != "0")
+                {
+                    string text = cl.response != null && _errorCodes.ContainsKey(cl.response.code) ? _errorCodes[cl.response.code] : "Неизвестная ошибка";
+                    vm.ShowErrorPopup($"Не удалось привязать кассовую ссылку. Ошибка {text}");
+                    cl = null;
                 }
                 if (cl != null)
                 {

@@ -45,7 +45,7 @@ namespace SBPPlugin.Tests
             using (var client = new WebClient())
                 client.UploadString(Setting<string>("server") + "/eis-app/eis-rs/businessPaymentService/createCashQR", $"{{\"sourceId\":\"{suffix}\",\"qrcId\":\"B{suffix}\"}}");
 
-            EnterCashLinks($"{Setting<string>("server")}/qr/A{suffix}", "B" + suffix);
+            EnterCashLinks($"{Setting<string>("server")}/qr/A{suffix}", "B" + suffix, $"{Setting<string>("server")}/qr/");
 
             var created = fixture.BankGot("createCashQR").Select(r => (string)r["qrcId"]).Where(q => q.EndsWith(suffix));
             Assert.Equal(new[] { "B" + suffix, "A" + suffix, "B" + suffix }, created);
@@ -53,7 +53,7 @@ namespace SBPPlugin.Tests
             var stored = JArray.Parse(File.ReadAllText(Path.Combine(Host.DataStorageDirectory, "cashlinks.json")));
             Assert.Equal(new[] { (1, "A" + suffix), (2, "B" + suffix) }, stored.Select(c => ((int)c["number"], (string)c["response"]["data"]["qrcId"])));
             var list = File.ReadAllLines(Path.Combine(Host.DataStorageDirectory, "Кассовые ссылки.txt"));
-            Assert.Equal($"№2: {Setting<string>("server")}/qr/B{suffix}", list[1]);
+            Assert.Equal(new[] { $"№1: {Setting<string>("server")}/qr/A{suffix}", $"№2: {Setting<string>("server")}/qr/B{suffix}" }, list);
 
             var before = Setting<int>("default_cash_link");
             try
@@ -101,6 +101,17 @@ namespace SBPPlugin.Tests
             Assert.Equal("D" + suffix, (string)fixture.BankGot("deactivateCashQRV2").Last()["qrcId"]);
             Assert.Null(fixture.Stored(unpaid.Id));
             Assert.Equal("-58", (string)CustomerPays($"{Setting<string>("server")}/qr/D{suffix}")["code"]);
+
+            // Paid just before the bill is cancelled: the bank refuses to deactivate, and the payment stays to be refunded.
+            var paidAtCancel = Host.CreateOrder(60m);
+            var item = Host.AddPayment(paidAtCancel.Id, fixture.Sbp, 60m);
+            Answers("1");
+            Host.PrintBill(paidAtCancel.Id);
+            CustomerPays($"{Setting<string>("server")}/qr/C{suffix}");
+            Host.CancelBill(paidAtCancel.Id);
+            Assert.Equal(1, (int)fixture.Stored(paidAtCancel.Id)["status"]);
+            Host.ReturnPayment(paidAtCancel, item);
+            Assert.Equal(6000, (int)fixture.BankGot("qrRefund").Last()["amount"]);
         }
     }
 }
