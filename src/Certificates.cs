@@ -37,7 +37,11 @@ namespace Resto.Front.Api.SBPPlugin
             get
             {
                 if (_rsaPriv == null)
-                    _rsaPriv = DotNetUtilities.ToRSA(((Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair)new PemReader(new StringReader(File.ReadAllText(Properties.Settings.Default.digital_signature_key))).ReadObject()).Private as Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters);
+                {
+                    // A PKCS#1 key file reads as a key pair, a PKCS#8 one as the private key alone.
+                    var privateKeyObj = new PemReader(new StringReader(File.ReadAllText(Properties.Settings.Default.digital_signature_key))).ReadObject();
+                    _rsaPriv = DotNetUtilities.ToRSA(((privateKeyObj as Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair)?.Private ?? privateKeyObj) as Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters);
+                }
 
                 return _rsaPriv;
             }
