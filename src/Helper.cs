@@ -89,6 +89,7 @@ namespace Resto.Front.Api.SBPPlugin
                     MemoryStream memoryStream = new MemoryStream();
                     bmp.Save(memoryStream, ImageFormat.Gif);
                     byte[] data = memoryStream.ToArray();
+                    memoryStream.Dispose(); bmp.Dispose(); q.Dispose();
                     // The qr_text lines are joined with newlines, so two lines become
                     // "line1\nline2". If the collection holds no strings, Aggregate throws, the
                     // catch logs it and nothing is shown.
@@ -131,14 +132,14 @@ namespace Resto.Front.Api.SBPPlugin
         public static string GetRefundPurpose(IOrder order)
         {
             // Uses the same placeholder set as GetPaymentPurpose but on the refund_purpose
-            // template, and {OPER} is filled with PAY here as well.
+            // template, and {OPER} is filled with REF.
             return Settings.Default.refund_purpose
                 .Replace("{order_number}", order.Number.ToString())
                 .Replace("{order_date}", order.OpenTime.ToString("dd.MM.yyyy HH:mm:ss"))
                 .Replace("{mid}", Settings.Default.merchantId)
                 .Replace("{tid}", Settings.Default.terminalId)
                 .Replace("{DATE}", order.CloseTime?.ToString("dd.MM.yyyy HH:mm:ss"))
-                .Replace("{OPER}", "PAY")
+                .Replace("{OPER}", "REF")
                 .Replace("{номер заказа}", order.Number.ToString())
                 .Replace("{datetime}", DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss"))
             .Replace("{date}", DateTime.Now.ToString("dd.MM.yyyy"))

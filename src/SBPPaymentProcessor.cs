@@ -53,7 +53,7 @@ namespace Resto.Front.Api.SBPPlugin
                 PluginContext.Log.Info("CurrentScreen is IOrderPayScreen");
                 return false;
             }
-            if (Storage.GetData(orderId.Value) != null)
+            if (orderId.HasValue && Storage.GetData(orderId.Value) != null)
             {
                 PluginContext.Log.Info("data is not null");
                 return true;
