@@ -135,10 +135,10 @@ namespace Resto.Front.Api.SBPPlugin
 
         internal static RefundResponse ReturnPayment(GetQrCodeResponse response, decimal amount, string trxId = null, string refundPurpose = null)
         {
-            // Without cash links the refund goes through BaseReturnReturnPayment, keyed by the
+            // Without cash links the refund goes through BaseReturnPayment, keyed by the
             // payment's own sourceId.
             if (!Settings.Default.use_cash_links)
-                return BaseReturnReturnPayment(response, amount, trxId, refundPurpose);
+                return BaseReturnPayment(response, amount, trxId, refundPurpose);
 
             string originalId = response.sourceId;
             string old_transaction = response.sourceId;
@@ -158,9 +158,9 @@ namespace Resto.Front.Api.SBPPlugin
                 amount = (int)(amount * 100)
             };
             // The signature covers the same fields, in the same order, as the body sent below. Two
-            // differences apply: spaces are removed from the purpose in the signed copy, and SIgn
+            // differences apply: spaces are removed from the purpose in the signed copy, and Sign
             // drops null fields that SendRequest keeps.
-            request.msgSign = SIgn(new
+            request.msgSign = Sign(new
             {
                 request.sourceId,
                 transaction = old_transaction,
@@ -184,7 +184,7 @@ namespace Resto.Front.Api.SBPPlugin
             }, "/eis-app/eis-rs/businessPaymentService/qrRefund");
         }
 
-        static RefundResponse BaseReturnReturnPayment(GetQrCodeResponse response, decimal amount, string trxId = null, string refundPurpose = null)
+        static RefundResponse BaseReturnPayment(GetQrCodeResponse response, decimal amount, string trxId = null, string refundPurpose = null)
         {
             string originalId = response.sourceId;
 
@@ -196,7 +196,7 @@ namespace Resto.Front.Api.SBPPlugin
             };
             // Here the payment is named by originalId plus the optional trxId. A null trxId is
             // absent from the signed JSON but sent as null in the body.
-            request.msgSign = SIgn(new
+            request.msgSign = Sign(new
             {
                 request.sourceId,
                 request.originalId,
@@ -270,7 +270,7 @@ namespace Resto.Front.Api.SBPPlugin
             }
         }
 
-        static string SIgn(object request)
+        static string Sign(object request)
         {
             // Null members are dropped before hashing, so the signed text can differ from the body
             // that SendRequest serializes with nulls included.

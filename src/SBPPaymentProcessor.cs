@@ -88,7 +88,7 @@ namespace Resto.Front.Api.SBPPlugin
 
         public void OnPaymentAdded(IOrder order, IPaymentItem paymentItem, IUser cashier, IOperationService operationService, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
         {
-            SBPData data = Storage.GetData(OrderId: order.Id);
+            SBPData data = Storage.GetData(orderId: order.Id);
 
             if (data != null)
                 operationService.ChangePaymentItemSum(data.sum, 0, order.ResultSum, paymentItem, order, operationService.AuthenticateByPin(Settings.Default.default_pin));

@@ -357,7 +357,7 @@ namespace Resto.Front.Api.SBPPlugin
 
         public void CafeSessionClosing(IReceiptPrinter printer, IViewManager vm)
         {
-            Storage.RemoveAllata();
+            Storage.RemoveAllData();
             Storage.Save();
             if (!Settings.Default.print_sbp_report)
                 return;

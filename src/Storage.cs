@@ -36,9 +36,9 @@ namespace Resto.Front.Api.SBPPlugin
             data.Add(item);
         }
 
-        public static void RemoveData(Guid OrderId)
+        public static void RemoveData(Guid orderId)
         {
-            data.RemoveAll(a => a.orderId == OrderId);
+            data.RemoveAll(a => a.orderId == orderId);
         }
 
         public static void Save()
@@ -46,19 +46,19 @@ namespace Resto.Front.Api.SBPPlugin
             File.WriteAllText(Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "data.json"), JsonConvert.SerializeObject(data));
         }
 
-        internal static SBPData GetData(Guid OrderId)
+        internal static SBPData GetData(Guid orderId)
         {
-            return data.FirstOrDefault(a => a.orderId == OrderId);
+            return data.FirstOrDefault(a => a.orderId == orderId);
         }
-        internal static SBPData GetData(Guid OrderId, OrderStatusEnum status)
+        internal static SBPData GetData(Guid orderId, OrderStatusEnum status)
         {
-            return data.FirstOrDefault(a => a.orderId == OrderId && a.status == status);
+            return data.FirstOrDefault(a => a.orderId == orderId && a.status == status);
         }
         internal static List<SBPData> GetData(OrderStatusEnum status)
         {
             return data?.Where(a => a.status == status)?.ToList() ?? new List<SBPData>();
         }
-        internal static void RemoveAllata()
+        internal static void RemoveAllData()
         {
             data = new List<SBPData>();
         }

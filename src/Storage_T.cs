@@ -65,15 +65,15 @@ namespace Resto.Front.Api.SBPPlugin
             
         }
 
-        public void RemoveData(Guid OrderId)
+        public void RemoveData(Guid orderId)
         {
-            storage.GetData().RemoveAll(a => a.orderId == OrderId);
+            storage.GetData().RemoveAll(a => a.orderId == orderId);
             storage.Save();
         }
 
-        internal T GetData(Guid OrderId)
+        internal T GetData(Guid orderId)
         {
-            return storage.GetData().LastOrDefault(a => a.orderId == OrderId);
+            return storage.GetData().LastOrDefault(a => a.orderId == orderId);
         }
 
         internal List<T> GetAllData()
@@ -86,7 +86,7 @@ namespace Resto.Front.Api.SBPPlugin
             storage.Save();
         }
 
-        internal void RemoveAllata()
+        internal void RemoveAllData()
         {
             storage.RemoveAllData();
         }
