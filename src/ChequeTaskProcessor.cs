@@ -28,17 +28,17 @@ namespace Resto.Front.Api.SBPPlugin
 
                 // The task is cast to BillTask to reach OrderId. Any other cheque task type throws
                 // InvalidCastException, which the catch below logs, so no QR is shown for it.
-                var s = Storage.GetData(((Data.Device.Tasks.BillTask)chequeTask).OrderId);
+                var data = Storage.GetData(((Data.Device.Tasks.BillTask)chequeTask).OrderId);
                 // Without a stored entry there is no payload or sum to display.
-                if(s == null)
+                if(data == null)
                     return;
-                var o = PluginContext.Operations.TryGetOrderById(((Data.Device.Tasks.BillTask)chequeTask).OrderId);
-                if (o == null)
+                var order = PluginContext.Operations.TryGetOrderById(((Data.Device.Tasks.BillTask)chequeTask).OrderId);
+                if (order == null)
                     return;
                 // Delivery orders are skipped. For any other order, the stored payload and sum go
                 // to whichever display qr_display_type selects.
-                if (!(o is IDeliveryOrder))
-                    Helper.Show(s.response.data.payload, s.sum);
+                if (!(order is IDeliveryOrder))
+                    Helper.Show(data.response.data.payload, data.sum);
             }
             catch (Exception e)
             {

@@ -84,12 +84,12 @@ namespace Resto.Front.Api.SBPPlugin
                     // For the HTTP display the payload is rendered locally with error correction
                     // level Q at 20 pixels per module, then saved as GIF to match the data URI
                     // built in CustomerQr.Show.
-                    QRCoder.QRCode q = new QRCode(new QRCodeGenerator().CreateQrCode(qr, QRCodeGenerator.ECCLevel.Q));
-                    Bitmap bmp = q.GetGraphic(20);
+                    QRCoder.QRCode qrCode = new QRCode(new QRCodeGenerator().CreateQrCode(qr, QRCodeGenerator.ECCLevel.Q));
+                    Bitmap bmp = qrCode.GetGraphic(20);
                     MemoryStream memoryStream = new MemoryStream();
                     bmp.Save(memoryStream, ImageFormat.Gif);
                     byte[] data = memoryStream.ToArray();
-                    memoryStream.Dispose(); bmp.Dispose(); q.Dispose();
+                    memoryStream.Dispose(); bmp.Dispose(); qrCode.Dispose();
                     // The qr_text lines are joined with newlines, so two lines become
                     // "line1\nline2". If the collection holds no strings, Aggregate throws, the
                     // catch logs it and nothing is shown.

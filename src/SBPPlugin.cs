@@ -222,7 +222,7 @@ namespace Resto.Front.Api.SBPPlugin
                     x =>
                     {
                         //Когда кассовая ссылка уже установлена
-                        var qrcId = Settings.Default.default_cash_link;
+                        var cashLinkNumber = Settings.Default.default_cash_link;
                         if (Settings.Default.default_cash_link != (-1))
                         {
                             string createButtonText = $"Текущая ссылка: {Settings.Default.default_cash_link}\nВыберите действие";
@@ -232,13 +232,13 @@ namespace Resto.Front.Api.SBPPlugin
                             if (result == -1)
                                 return;
                             if (result == 0)
-                                qrcId = ((NumberInputDialogResult)x.vm.ShowInputDialog("Введите номер кассовой ссылки", InputDialogTypes.WholePositiveNumber))?.Number ?? Settings.Default.default_cash_link;
+                                cashLinkNumber = ((NumberInputDialogResult)x.vm.ShowInputDialog("Введите номер кассовой ссылки", InputDialogTypes.WholePositiveNumber))?.Number ?? Settings.Default.default_cash_link;
                             if (result == 1)
-                                qrcId = (-1);
+                                cashLinkNumber = (-1);
                         }
                         else
-                            qrcId = ((NumberInputDialogResult)x.vm.ShowInputDialog("Введите номер кассовой ссылки", InputDialogTypes.WholePositiveNumber))?.Number ?? Settings.Default.default_cash_link;
-                        Settings.Default.default_cash_link = qrcId;
+                            cashLinkNumber = ((NumberInputDialogResult)x.vm.ShowInputDialog("Введите номер кассовой ссылки", InputDialogTypes.WholePositiveNumber))?.Number ?? Settings.Default.default_cash_link;
+                        Settings.Default.default_cash_link = cashLinkNumber;
                         Settings.Default.Save();
                     }));
                 if (!use_fz54)
@@ -290,7 +290,7 @@ namespace Resto.Front.Api.SBPPlugin
             for (int i = 1; i <= answer.Number; i++)
             {
                 var cl = new CashLink();
-                string token = null;
+                string sourceId = null;
                 var dialogResult = vm.ShowExtendedKeyboardDialog("Введите или считайте ссылку", "", true);
                 string qrcId = (dialogResult as CardInputDialogResult)?.Track2 ?? (dialogResult as BarcodeInputDialogResult)?.Barcode ?? (dialogResult as StringInputDialogResult)?.Result ?? GetQrcIdByDefaultCashLink();
 
@@ -302,10 +302,10 @@ namespace Resto.Front.Api.SBPPlugin
 
                 if (qrcId == null)
                     return;
-                cl.response = SBP.GenerateCashLinks(token, qrcId);
+                cl.response = SBP.GenerateCashLinks(sourceId, qrcId);
                 if (cl.response?.code == "-91")
                 {
-                    cl.response = SBP.ChangeCashQr(token, qrcId);
+                    cl.response = SBP.ChangeCashQr(sourceId, qrcId);
                     if (cl.response?.code != "0")
                     {
                         string text = cl.response != null && _errorCodes.ContainsKey(cl.response.code) ? _errorCodes[cl.response.code] : "Неизвестная ошибка";
@@ -327,18 +327,18 @@ namespace Resto.Front.Api.SBPPlugin
             }
             CashLinksStorage.Save();
             string path = System.IO.Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "Кассовые ссылки.txt");
-            string ssslist = "";
+            string linksText = "";
             XElement doc = new XElement("doc");
             using (System.IO.StreamWriter streamWriter = new System.IO.StreamWriter(path, false))
             {
                 foreach (var cl in CashLinksStorage.GetData())
                 {
                     streamWriter.WriteLine($"№{cl.number}: {cl.response.data.payload}");
-                    ssslist += $"№{cl.number}: {cl.response.data.payload}\r\n";
+                    linksText += $"№{cl.number}: {cl.response.data.payload}\r\n";
                     doc.Add(new XElement("left", $"№{cl.number}: {cl.response.sourceId}"));
                 }
             }
-            vm.ShowOkPopup("Кассовые ссылки сгенерированы", $"После нажатия кнопки ОК откроется папка с файлом Кассовые ссылки.txt\r\n\r\n{ssslist}");
+            vm.ShowOkPopup("Кассовые ссылки сгенерированы", $"После нажатия кнопки ОК откроется папка с файлом Кассовые ссылки.txt\r\n\r\n{linksText}");
             System.Diagnostics.Process.Start(System.IO.Path.GetDirectoryName(path));
             rp.Print(new ReceiptSlip { Doc = doc });
 
@@ -534,9 +534,9 @@ namespace Resto.Front.Api.SBPPlugin
                                 Storage.SetState(order.Id, OrderStatusEnum.Paid, true, qrd.data.trxId);
                                 Storage.Save();
                                 PluginContext.Log.Info("Process prepay");
-                                var Order11 = PluginContext.Operations.GetOrderById(pendingCheck.orderId);
-                                var item21 = PluginContext.Operations.GetOrderById(pendingCheck.orderId).Payments.FirstOrDefault(a => a.Type.Id == PaymentType.Id);
-                                PluginContext.Operations.ProcessPrepay(Order11,item21, PluginContext.Operations.AuthenticateByPin(Settings.Default.default_pin));
+                                var prepayOrder = PluginContext.Operations.GetOrderById(pendingCheck.orderId);
+                                var prepayItem = PluginContext.Operations.GetOrderById(pendingCheck.orderId).Payments.FirstOrDefault(a => a.Type.Id == PaymentType.Id);
+                                PluginContext.Operations.ProcessPrepay(prepayOrder,prepayItem, PluginContext.Operations.AuthenticateByPin(Settings.Default.default_pin));
                                 PluginContext.Operations.AddNotificationMessage("Успешно проведена оплата СБП по заказу " + order.Number, "СБП");
                             }
                             else
@@ -706,16 +706,16 @@ namespace Resto.Front.Api.SBPPlugin
 
         private DateTime GetOpenDate()
         {
-            var res = Settings.Default.session_open_date;
-            if (res != DateTime.MinValue)
-                return res;
+            var openDate = Settings.Default.session_open_date;
+            if (openDate != DateTime.MinValue)
+                return openDate;
 
-            var rest = PluginContext.Operations.GetCashRegisterInfos().FirstOrDefault();
-            if (rest != null)
+            var cashRegister = PluginContext.Operations.GetCashRegisterInfos().FirstOrDefault();
+            if (cashRegister != null)
             {
-                var cafe = PluginContext.Operations.TryGetCafeSessionByCashRegister(rest);
-                if (cafe != null)
-                    return cafe.OpenTime;
+                var cafeSession = PluginContext.Operations.TryGetCafeSessionByCashRegister(cashRegister);
+                if (cafeSession != null)
+                    return cafeSession.OpenTime;
             }
             return DateTime.Now.Date;
         }

@@ -17,12 +17,12 @@ namespace Resto.Front.Api.SBPPlugin
                 return;
             }
 
-            var pathdata = File.ReadAllText(path);
-            if (!string.IsNullOrEmpty(pathdata))
-                data = JsonConvert.DeserializeObject<List < SBPData>>(File.ReadAllText(path)) ?? new List<SBPData>();
+            var json = File.ReadAllText(path);
+            if (!string.IsNullOrEmpty(json))
+                data = JsonConvert.DeserializeObject<List < SBPData>>(json) ?? new List<SBPData>();
             else
             {
-                PluginContext.Log.Warn(pathdata);
+                PluginContext.Log.Warn(json);
                 data = new List<SBPData>();
             }
             
