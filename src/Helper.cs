@@ -31,8 +31,7 @@ namespace Resto.Front.Api.SBPPlugin
                 catch (Exception ex)
                 {
                     PluginContext.Log.Error(ex.ToString());
-                    var terminalService = PluginContext.Operations;
-                    terminalService.AddWarningMessage("Galvinex: невозможно подключиться к дисплею", "СБП");
+                    PluginContext.Operations.AddWarningMessage("Galvinex: невозможно подключиться к дисплею", "СБП");
                 }
             }
             if (Settings.Default.qr_display_type == 2)
@@ -48,8 +47,7 @@ namespace Resto.Front.Api.SBPPlugin
                 catch (Exception ex)
                 {
                     PluginContext.Log.Error(ex.ToString());
-                    var terminalService = PluginContext.Operations;
-                    terminalService.AddWarningMessage("Mertech: невозможно подключиться к дисплею", "СБП");
+                    PluginContext.Operations.AddWarningMessage("Mertech: невозможно подключиться к дисплею", "СБП");
                 }
             }
             if (Settings.Default.qr_display_type == 4)
@@ -64,8 +62,7 @@ namespace Resto.Front.Api.SBPPlugin
                 catch (Exception ex)
                 {
                     PluginContext.Log.Error(ex.ToString());
-                    var terminalService = PluginContext.Operations;
-                    terminalService.AddWarningMessage("Mertech: невозможно подключиться к дисплею", "СБП");
+                    PluginContext.Operations.AddWarningMessage("Mertech: невозможно подключиться к дисплею", "СБП");
                 }
             }
         }

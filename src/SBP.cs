@@ -186,12 +186,10 @@ namespace Resto.Front.Api.SBPPlugin
 
         static RefundResponse BaseReturnPayment(GetQrCodeResponse response, decimal amount, string trxId = null, string refundPurpose = null)
         {
-            string originalId = response.sourceId;
-
             var request = new RefundRequest
             {
                 sourceId = GenerateSourceId(),
-                originalId = originalId,
+                originalId = response.sourceId,
                 amount = (int)(amount * 100)
             };
             // Here the payment is named by originalId plus the optional trxId. A null trxId is

@@ -55,7 +55,7 @@ namespace Resto.Front.Api.SBPPlugin
         {
             get
             {
-                return PluginContext.Operations.GetActivePaymentTypes(PaymentProcessor.PaymentSystemKey).FirstOrDefault(); ;
+                return PluginContext.Operations.GetActivePaymentTypes(PaymentProcessor.PaymentSystemKey).FirstOrDefault();
             }
         }
 
