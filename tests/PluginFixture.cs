@@ -102,9 +102,20 @@ namespace SBPPlugin.Tests
                 return JObject.Parse(client.UploadString(payload + (status == null ? "" : "?status=" + status), ""));
         }
 
+        /// <summary>
+        /// The plug-in's data.json, read so that its own writes are not refused meanwhile: the host never reads it,
+        /// and a refused write in the poller's finally would stop the poller.
+        /// </summary>
+        public string StoredText()
+        {
+            using (var file = new FileStream(Path.Combine(Host.DataStorageDirectory, "data.json"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            using (var reader = new StreamReader(file))
+                return reader.ReadToEnd();
+        }
+
         /// <summary>The plug-in's stored entry for an order (data.json), or null.</summary>
         public JObject Stored(Guid orderId) =>
-            JArray.Parse(File.ReadAllText(Path.Combine(Host.DataStorageDirectory, "data.json")))
+            JArray.Parse(StoredText())
                 .Cast<JObject>().FirstOrDefault(d => (Guid)d["orderId"] == orderId);
 
         public List<JObject> BankGot(string method)

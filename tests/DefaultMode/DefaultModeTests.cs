@@ -208,7 +208,7 @@ namespace SBPPlugin.Tests
                 Assert.Contains("Количество оплат: 2|Общая сумма оплат за период отчета (в копейках): 6700|", report);
                 Assert.Contains("Количество возвратов: 1|Общая сумма возвратов за период отчета (в копейках): 1200|", report);
                 Assert.Contains("Итоговая сумма за период отчета (в копейках): 5500|", report);
-                Assert.Equal("[]", System.IO.File.ReadAllText(System.IO.Path.Combine(Host.DataStorageDirectory, "data.json")));
+                Assert.Equal("[]", fixture.StoredText());
             }
             finally
             {
